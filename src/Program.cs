@@ -10,19 +10,18 @@ namespace DriverFix2
     {
         static void Main(string[] args)
         {
-            // OpenOrCreate without truncation writes from the start of an existing log. A shorter
-            // run leaves the old tail bytes in place.
-            FileStream log = new FileStream(@"C:\CAlog.txt", FileMode.OpenOrCreate, FileAccess.Write);
+            // Create truncates an existing log, so each run's log holds only that run.
+            FileStream log = new FileStream(@"C:\CAlog.txt", FileMode.Create, FileAccess.Write);
             StreamWriter swLog = new StreamWriter(log);
 
             string sWinDirInf = Environment.GetEnvironmentVariable("windir") + @"\inf";
             string fileName = "RalbevelFW";
-            bool driverNotInstalled = false;
+            bool driverNotInstalled = true;
 
             DirectoryInfo myDirectory = new DirectoryInfo(sWinDirInf);
 
             // Only files named OEM*.INF are scanned. If there are none, the loop never runs, the
-            // flag stays false and nothing is installed.
+            // flag stays true and both drivers are installed.
             FileInfo[] filesInInf = myDirectory.GetFiles("OEM*.INF");
             
             foreach (FileInfo oemInf in filesInInf)

@@ -99,5 +99,25 @@ namespace DriverFix2.Tests
             Assert.Equal(new[] { OtherInf, FireWireInf, UsbInf }, InfTexts());
             Assert.Contains("Failed to run pnputil.exe\n", File.ReadAllText(log));
         }
+
+        [Fact]
+        public void EmptyInfFolderInstallsBothDrivers()
+        {
+            Run(true);
+
+            Assert.Equal(new[] { FireWireInf, UsbInf }, InfTexts());
+        }
+
+        [Fact]
+        public void ShorterRunLeavesNoTailOfTheLongerLog()
+        {
+            File.WriteAllText(Path.Combine(inf, "OEM0.INF"), OtherInf);
+            File.Copy(Path.Combine(Repo(), "stubs", "InstallHelper.exe"), Path.Combine(package, "InstallHelper.exe"));
+            Run(false);
+
+            Run(true);
+
+            Assert.Equal("Driver Files Missing, attempting to run PNPutil.exe\n", File.ReadAllText(log));
+        }
     }
 }
