@@ -13,6 +13,8 @@ namespace DriverFix2
             // Create truncates an existing log, so each run's log holds only that run.
             FileStream log = new FileStream(@"C:\CAlog.txt", FileMode.Create, FileAccess.Write);
             StreamWriter swLog = new StreamWriter(log);
+            // Each write reaches the file at once, so an exception that ends the run loses no log text.
+            swLog.AutoFlush = true;
 
             string sWinDirInf = Environment.GetEnvironmentVariable("windir") + @"\inf";
             string fileName = "RalbevelFW";
@@ -87,13 +89,17 @@ namespace DriverFix2
                 startPnP2.CreateNoWindow = true;
 
                 Process runPnP = new Process();
-                // Only a Win32Exception from Start triggers the fallback. A nonzero exit code from
-                // pnputil is not checked and counts as success.
+                // A Win32Exception from Start, or a nonzero exit code from pnputil, triggers the
+                // fallback.
                 try
                 {
                     runPnP.StartInfo = startPnP;
                     runPnP.Start();
                     runPnP.WaitForExit();
+                    if (runPnP.ExitCode != 0)
+                    {
+                        throw new System.ComponentModel.Win32Exception(runPnP.ExitCode, "pnputil.exe exited with code " + runPnP.ExitCode);
+                    }
                 }
                 catch (System.ComponentModel.Win32Exception pnpException)
                 {
@@ -138,6 +144,10 @@ namespace DriverFix2
                     runPnP.StartInfo = startPnP2;
                     runPnP.Start();
                     runPnP.WaitForExit();
+                    if (runPnP.ExitCode != 0)
+                    {
+                        throw new System.ComponentModel.Win32Exception(runPnP.ExitCode, "pnputil.exe exited with code " + runPnP.ExitCode);
+                    }
                 }
                 catch (System.ComponentModel.Win32Exception)
                 {

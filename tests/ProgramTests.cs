@@ -43,15 +43,20 @@ namespace DriverFix2.Tests
             return Path.GetDirectoryName(Path.GetDirectoryName(testFile));
         }
 
-        void Run(bool stubsOnPath)
+        static string Stubs
+        {
+            get { return Path.Combine(Repo(), "stubs"); }
+        }
+
+        void Run(string folderOnPath)
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(Repo(), "src", "bin", "Debug", "net48", "DriverFix2.exe"));
             start.WorkingDirectory = package;
             start.Environment["windir"] = Path.Combine(root, "windows");
             start.Environment["MONO_IOMAP"] = "all";
-            if (stubsOnPath)
+            if (folderOnPath != null)
             {
-                start.Environment["PATH"] = Path.Combine(Repo(), "stubs") + ":" + start.Environment["PATH"];
+                start.Environment["PATH"] = folderOnPath + ":" + start.Environment["PATH"];
             }
             using (Process run = Process.Start(start))
             {
@@ -71,7 +76,7 @@ namespace DriverFix2.Tests
             File.WriteAllText(Path.Combine(inf, "OEM0.INF"), OtherInf);
             File.WriteAllText(Path.Combine(inf, "OEM1.INF"), "[Strings]\nService = \"RalBevelFw\"");
 
-            Run(true);
+            Run(Stubs);
 
             Assert.Equal(2, InfTexts().Length);
             Assert.Equal("", File.ReadAllText(log));
@@ -82,7 +87,7 @@ namespace DriverFix2.Tests
         {
             File.WriteAllText(Path.Combine(inf, "OEM0.INF"), OtherInf);
 
-            Run(true);
+            Run(Stubs);
 
             Assert.Equal(new[] { OtherInf, FireWireInf, UsbInf }, InfTexts());
             Assert.StartsWith("Driver Files Missing, attempting to run PNPutil.exe\n", File.ReadAllText(log));
@@ -92,18 +97,32 @@ namespace DriverFix2.Tests
         public void InstallHelperInstallsWhenPnputilCannotStart()
         {
             File.WriteAllText(Path.Combine(inf, "OEM0.INF"), OtherInf);
-            File.Copy(Path.Combine(Repo(), "stubs", "InstallHelper.exe"), Path.Combine(package, "InstallHelper.exe"));
+            File.Copy(Path.Combine(Stubs, "InstallHelper.exe"), Path.Combine(package, "InstallHelper.exe"));
 
-            Run(false);
+            Run(null);
 
             Assert.Equal(new[] { OtherInf, FireWireInf, UsbInf }, InfTexts());
             Assert.Contains("Failed to run pnputil.exe\n", File.ReadAllText(log));
         }
 
         [Fact]
+        public void InstallHelperInstallsWhenPnputilFails()
+        {
+            string failing = Path.Combine(root, "failing");
+            Directory.CreateDirectory(failing);
+            File.Copy("/bin/false", Path.Combine(failing, "pnputil.exe"));
+            File.Copy(Path.Combine(Stubs, "InstallHelper.exe"), Path.Combine(package, "InstallHelper.exe"));
+
+            Run(failing);
+
+            Assert.Equal(new[] { FireWireInf, UsbInf }, InfTexts());
+            Assert.Contains("pnputil.exe exited with code 1\n", File.ReadAllText(log));
+        }
+
+        [Fact]
         public void EmptyInfFolderInstallsBothDrivers()
         {
-            Run(true);
+            Run(Stubs);
 
             Assert.Equal(new[] { FireWireInf, UsbInf }, InfTexts());
         }
@@ -112,10 +131,10 @@ namespace DriverFix2.Tests
         public void ShorterRunLeavesNoTailOfTheLongerLog()
         {
             File.WriteAllText(Path.Combine(inf, "OEM0.INF"), OtherInf);
-            File.Copy(Path.Combine(Repo(), "stubs", "InstallHelper.exe"), Path.Combine(package, "InstallHelper.exe"));
-            Run(false);
+            File.Copy(Path.Combine(Stubs, "InstallHelper.exe"), Path.Combine(package, "InstallHelper.exe"));
+            Run(null);
 
-            Run(true);
+            Run(Stubs);
 
             Assert.Equal("Driver Files Missing, attempting to run PNPutil.exe\n", File.ReadAllText(log));
         }
